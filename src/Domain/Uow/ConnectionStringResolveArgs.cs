@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace BribeVik.Framework.Domain.Uow
+{
+    public class ConnectionStringResolveArgs : Dictionary<string, object>
+    {
+
+    }
+}
