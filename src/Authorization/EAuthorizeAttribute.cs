@@ -1,6 +1,5 @@
 using Castle.Core;
 using Castle.DynamicProxy;
-using BribeVik.Framework.Transaction;
 using JetBrains.Annotations;
 using Microsoft.Extensions.Primitives;
 

@@ -1,5 +1,5 @@
 using System;
-using BribeVik.Framework.Extension;
+using BribeVik.Framework.Extensions;
 
 namespace BribeVik.Framework.Authorization.Jwt
 {

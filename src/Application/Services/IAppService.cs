@@ -1,0 +1,9 @@
+namespace BribeVik.Framework.Application.Services
+{
+    /// <summary>
+    /// 应用服务标记接口
+    /// </summary>
+    public interface IAppService
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace BribeVik.Framework.Configuration.Startup
+{
+    /// <summary>
+    /// 启动配置
+    /// </summary>
+    public interface IEStartupConfiguration
+    {
+    }
+}
