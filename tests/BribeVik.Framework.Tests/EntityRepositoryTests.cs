@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Data;
+using BribeVik.Framework.Dependency;
 using BribeVik.Framework.Domain.Entities;
 using BribeVik.Framework.Domain.Repositories;
 
@@ -21,7 +22,7 @@ public class Tag
 }
 
 /// <summary>A small in-memory repository, as a data layer would write one.</summary>
-public class PersonRepository : ERepositoryBase<Person, int>
+public class PersonRepository : ERepositoryBase<Person, int>, ITransientDependency
 {
     public readonly List<Person> Rows = new();
 
