@@ -13,6 +13,9 @@ public interface IIocResolver
     /// <summary>解析 <typeparamref name="T"/></summary>
     T Resolve<T>();
 
+    /// <summary>解析 <paramref name="type"/></summary>
+    object Resolve(Type type);
+
     /// <summary>按组件名称解析 <typeparamref name="T"/></summary>
     T Resolve<T>(string name);
 

@@ -1,4 +1,5 @@
 using System.Reflection;
+using BribeVik.Framework.Authorization;
 using BribeVik.Framework.Background;
 using BribeVik.Framework.Configuration.Startup;
 using Castle.MicroKernel.Registration;
@@ -34,7 +35,7 @@ public class IocManager : IIocResolver
     }
 
     /// <summary>
-    /// 构造函数：注册自身、IHttpContextAccessor、启动配置与本程序集的约定组件。
+    /// 构造函数：注册自身、IHttpContextAccessor、启动配置、授权拦截器与本程序集的约定组件。
     /// </summary>
     public IocManager()
     {
@@ -42,7 +43,9 @@ public class IocManager : IIocResolver
         IocContainer.Register(
             Component.For<IIocResolver, IocManager>().Instance(this),
             Component.For<IHttpContextAccessor>().ImplementedBy<HttpContextAccessor>().LifestyleSingleton(),
-            Component.For<IEStartupConfiguration>().ImplementedBy<EStartupConfiguration>().LifestyleSingleton());
+            Component.For<IEStartupConfiguration>().ImplementedBy<EStartupConfiguration>().LifestyleSingleton(),
+            Component.For<EAuthorizationInterceptor>().LifestyleTransient(),
+            Component.For<EAsyncDeterminationInterceptor<EAuthorizationInterceptor>>().LifestyleTransient());
         RegisterAssemblyByConvention(typeof(IocManager).Assembly);
     }
 
@@ -51,6 +54,7 @@ public class IocManager : IIocResolver
 
     /// <summary>
     /// 按约定注册：实现 ITransientDependency 的公共类以自身及全部接口注册为瞬态组件，每个 [Ioc] 名称一个组件；
+    /// 类或方法标注了 [EAuthorize] 的组件挂授权拦截器；
     /// 实现 IBackgroundJob&lt;T&gt; 的公共顶层类以该接口注册为瞬态组件。已注册的名称跳过。
     /// </summary>
     public void RegisterAssemblyByConvention(Assembly assembly)
@@ -62,7 +66,10 @@ public class IocManager : IIocResolver
                 var services = new[] { type }.Concat(type.GetInterfaces()).ToArray();
                 foreach (var name in type.GetCustomAttributes<IocAttribute>().Select(a => a.Name).DefaultIfEmpty(type.FullName))
                 {
-                    Register(Component.For(services).ImplementedBy(type).Named(name).LifestyleTransient());
+                    var registration = Component.For(services).ImplementedBy(type).Named(name).LifestyleTransient();
+                    Register(EAuthorizationInterceptor.IsAuthorizationRequired(type)
+                        ? registration.Interceptors<EAsyncDeterminationInterceptor<EAuthorizationInterceptor>>()
+                        : registration);
                 }
             }
             else if (type.IsPublic)
@@ -89,6 +96,12 @@ public class IocManager : IIocResolver
     public T Resolve<T>()
     {
         return IocContainer.Resolve<T>();
+    }
+
+    /// <inheritdoc />
+    public object Resolve(Type type)
+    {
+        return IocContainer.Resolve(type);
     }
 
     /// <inheritdoc />

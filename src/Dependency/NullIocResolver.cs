@@ -24,6 +24,12 @@ public sealed class NullIocResolver : IIocResolver
     }
 
     /// <inheritdoc />
+    public object Resolve(Type type)
+    {
+        throw new EException($"没有 IoC 容器，无法解析 {type.FullName}。");
+    }
+
+    /// <inheritdoc />
     public T Resolve<T>(string name)
     {
         throw new EException($"没有 IoC 容器，无法解析 {typeof(T).FullName}（{name}）。");

@@ -23,6 +23,11 @@ internal sealed class ScopedIocResolver : IScopedIocResolver
         return GetOrResolve(typeof(T).FullName, () => _parent.Resolve<T>());
     }
 
+    public object Resolve(Type type)
+    {
+        return GetOrResolve(type.FullName, () => _parent.Resolve(type));
+    }
+
     public T Resolve<T>(string name)
     {
         return GetOrResolve(typeof(T).FullName + "#" + name, () => _parent.Resolve<T>(name));
