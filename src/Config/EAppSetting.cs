@@ -78,7 +78,7 @@ public static class EAppSetting {
     private static readonly EAppSettingItem<string> AuthorizationJwtKeyItem = new(
         "Authorization:JwtKey",
         string.Empty,
-        "JWT 签名密钥。默认留空，此时 JwtHelper 使用内置的默认密钥（仅够本地跑通，生产必须配）。",
+        "JWT 签名密钥。默认留空，此时 JwtHelper 不签发也不校验登录凭证（必须配置）。",
         true
     );
 
@@ -665,7 +665,7 @@ public static class EAppSetting {
         /// <summary>承载 Token 的请求头名，默认 BribeVik.Token。</summary>
         public static string AuthName => AuthorizationAuthNameItem.Value;
 
-        /// <summary>JWT 签名密钥；默认留空，此时 JwtHelper 使用内置的默认密钥。</summary>
+        /// <summary>JWT 签名密钥；默认留空，此时 JwtHelper 不签发也不校验登录凭证。</summary>
         public static string JwtKey => AuthorizationJwtKeyItem.Value;
     }
 
