@@ -37,7 +37,7 @@ namespace BribeVik.Framework.Authorization
         /// <summary>
         /// 类或方法是否标注了 <see cref="IEAuthorizeAttribute"/>（决定组件是否挂本拦截器）。
         /// </summary>
-        public static bool IsAuthorizationRequired(Type type)
+        internal static bool IsAuthorizationRequired(Type type)
         {
             return Has<IEAuthorizeAttribute>(type) || type.GetMethods().Any(Has<IEAuthorizeAttribute>);
         }
