@@ -59,16 +59,17 @@ public class MailTests
     }
 
     [Theory]
-    [InlineData("true", 1)]
-    [InlineData("false", 0)]
-    public async Task A_failed_outbound_call_mails_one_alert_when_mail_is_on(string isMail, int expected)
+    [InlineData("true", "alerts@example.com", 1)]
+    [InlineData("false", "alerts@example.com", 0)]
+    [InlineData("true", null, 0)]
+    public async Task A_failed_outbound_call_mails_one_alert_when_mail_is_on_and_a_sender_is_set(string isMail, string from, int expected)
     {
         using var smtp = new SmtpListener();
         using var server = new TestHttpServer(_ => (400, "bad input"));
         TestSupport.ResetContainer();
         TestSupport.NoRequest();
         TestSupport.UseSettings(("Exception:IsMail", isMail), ("Exception:MailTo", "ops@example.com"), ("AppInfo:AppCode", "APP1"),
-            ("Email:DefaultFromAddress", "alerts@example.com"), ("Email:Smtp:Host", "127.0.0.1"), ("Email:Smtp:Port", smtp.Port.ToString()),
+            ("Email:DefaultFromAddress", from), ("Email:Smtp:Host", "127.0.0.1"), ("Email:Smtp:Port", smtp.Port.ToString()),
             ("Email:Smtp:SecureSocketOption", "None"));
 
         await Assert.ThrowsAsync<EException>(() => new EchoClient { BaseUrl = server.BaseUrl }.EchoAsync("Ann"));

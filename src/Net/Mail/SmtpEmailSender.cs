@@ -16,6 +16,11 @@ namespace BribeVik.Framework.Net.Mail
         /// <inheritdoc />
         public void Send(string to, string subject, string body, bool isBodyHtml)
         {
+            if (string.IsNullOrWhiteSpace(EAppSetting.Email.DefaultFromAddress))
+            {
+                throw new EException("未配置默认发件人地址 Email:DefaultFromAddress，无法发送邮件。");
+            }
+
             var message = new MimeMessage();
             message.From.Add(new MailboxAddress(EAppSetting.Email.DefaultFromDisplayName, EAppSetting.Email.DefaultFromAddress));
             foreach (var address in to.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
