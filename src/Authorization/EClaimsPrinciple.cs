@@ -85,7 +85,9 @@ namespace BribeVik.Framework.Authorization
         /// <returns>客户端IP地址</returns>
         public static string GetRemoteIpAddress()
         {
-            string remoteip = HttpContext.Connection.RemoteIpAddress.MapToIPv4().ToString();
+            var address = HttpContext.Connection.RemoteIpAddress;
+            // 只有内嵌 IPv4 的地址（及回环地址）才转成 IPv4，原生 IPv6 地址按原样返回
+            string remoteip = address.IsIPv4MappedToIPv6 || IPAddress.IsLoopback(address) ? address.MapToIPv4().ToString() : string.Empty;
             if (string.IsNullOrEmpty(remoteip))
             {
                 remoteip = HttpContext.Connection.RemoteIpAddress.ToString();
@@ -162,8 +164,8 @@ namespace BribeVik.Framework.Authorization
             // 获取UserAgent中关于操作系统信息的部分  
             UAParser.ClientInfo client = UAParser.Parser.GetDefault().Parse(UserAgent);
 
-            // Version parts are joined without separators. Windows with Major 10 gives "Windows
-            // 10", and Mac OS X 10/15/7 gives "Mac OS X 10157".
+            // Version parts are joined with dots. Windows with Major 10 gives "Windows 10", and
+            // Mac OS X 10/15/7 gives "Mac OS X 10.15.7".
             string Os = "Unknown";
 
             if (!string.IsNullOrEmpty(client.OS.Family))
@@ -176,11 +178,11 @@ namespace BribeVik.Framework.Authorization
             }
             if (!string.IsNullOrEmpty(client.OS.Minor))
             {
-                Os += client.OS.Minor;
+                Os += "." + client.OS.Minor;
             }
             if (!string.IsNullOrEmpty(client.OS.Patch))
             {
-                Os += client.OS.Patch;
+                Os += "." + client.OS.Patch;
             }
 
             return Os;
@@ -292,11 +294,16 @@ namespace BribeVik.Framework.Authorization
             string hostName = "";
 
             IHttpConnectionFeature connection = HttpContext.Features.Get<IHttpConnectionFeature>();
-            if (connection != null)
+            if (connection?.RemoteIpAddress != null)
             {
-                // Dns.GetHostName returns the name of the machine running this code. The
-                // connection feature only decides whether it is returned.
-                hostName = System.Net.Dns.GetHostName();
+                // 按客户端地址反查其名字；反查不到时返回空
+                try
+                {
+                    hostName = System.Net.Dns.GetHostEntry(connection.RemoteIpAddress).HostName;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                }
             };
             return hostName;
         }

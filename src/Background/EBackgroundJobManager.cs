@@ -28,6 +28,7 @@ namespace BribeVik.Framework.Background
         /// </summary>
         private readonly Channel<JobItem> _channel = Channel.CreateUnbounded<JobItem>();
         private readonly CancellationTokenSource _stopCts = new CancellationTokenSource();
+        private readonly ConcurrentBag<CancellationTokenRegistration> _stopRegistrations = new ConcurrentBag<CancellationTokenRegistration>();
 
         private Task? _workersTask;                              // 所有工作线程的合并任务
         private int _started;                                    // Interlocked 标记，多次启动只生效一次
@@ -55,6 +56,9 @@ namespace BribeVik.Framework.Background
             }
             finally
             {
+                // 先解除与调用方令牌的关联，再释放 _stopCts
+                foreach (var registration in _stopRegistrations)
+                    registration.Dispose();
                 _stopCts.Dispose();
             }
         }
@@ -117,7 +121,7 @@ namespace BribeVik.Framework.Background
             // running. Cancelling any linked token stops every worker.
             if (cancellationToken.CanBeCanceled)
             {
-                cancellationToken.Register(() => _stopCts.Cancel());
+                _stopRegistrations.Add(cancellationToken.Register(() => _stopCts.Cancel()));
             }
 
             // 仅首次调用真正拉起工作线程

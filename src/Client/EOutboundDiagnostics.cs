@@ -180,14 +180,13 @@ namespace BribeVik.Framework.Client
 
                 var now = DateTime.UtcNow;
                 // The MinValue seed lets the first failure for a key always pass the cooldown.
-                if (now - LastMailed.GetOrAdd(throttleKey, DateTime.MinValue) < MailInterval)
+                var last = LastMailed.GetOrAdd(throttleKey, DateTime.MinValue);
+                // The slot is taken before sending, and only by the thread whose TryUpdate wins,
+                // so a failed send still blocks mail for that key for 5 seconds.
+                if (now - last < MailInterval || !LastMailed.TryUpdate(throttleKey, now, last))
                 {
                     return;
                 }
-
-                // The slot is taken before sending, so a failed send still blocks mail for that
-                // key for 5 seconds.
-                LastMailed[throttleKey] = now;
 
                 var mailTo = EAppSetting.ExceptionPolicy.MailTo;
                 // Fire-and-forget: the caller's exception is rethrown without waiting for the

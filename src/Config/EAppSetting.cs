@@ -698,6 +698,12 @@ public static class EAppSetting {
     #region 注册表视图
 
     /// <summary>
+    /// 显式静态构造函数：首次调用本类任一成员（包括 <see cref="Summarize" /> / <see cref="Describe" />）之前，
+    /// 上面的约定项都已构造并登记。
+    /// </summary>
+    static EAppSetting() { }
+
+    /// <summary>
     /// 当前进程登记的全部约定项（只读快照）。约定项在构造时登记自身，登记顺序即 <see cref="All" /> 的枚举顺序。
     /// </summary>
     public static IReadOnlyList<IEAppSettingItem> All => EAppSettingRegistry.All;

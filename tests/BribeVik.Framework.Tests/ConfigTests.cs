@@ -1,3 +1,4 @@
+using System.Runtime.Loader;
 using BribeVik.Framework.Config;
 using BribeVik.Framework.Dependency;
 using BribeVik.Framework.Domain.Uow;
@@ -42,6 +43,19 @@ public class ConfigTests
         Assert.Contains("[显式] Authorization:JwtKey = ******（已配置）", text);
         Assert.Contains("[显式] Proxy:TimeoutMs = 7000", text);
         Assert.Contains("[默认] Email:Smtp:Password = ******（未配置）", text);
+    }
+
+    [Fact]
+    public void Summarize_counts_the_whole_catalogue_before_any_setting_is_read()
+    {
+        // A fresh copy of the framework, whose EAppSetting nothing has touched yet
+        var context = new AssemblyLoadContext("fresh", isCollectible: true);
+        var fresh = context.LoadFromAssemblyPath(typeof(EAppSetting).Assembly.Location).GetType(typeof(EAppSetting).FullName);
+
+        var summary = (string)fresh.GetMethod(nameof(EAppSetting.Summarize)).Invoke(null, null);
+        context.Unload();
+
+        Assert.StartsWith($"框架配置项共 {EAppSetting.All.Count} 项", summary);
     }
 
     [EConnectionStringName("Orders")]

@@ -111,8 +111,9 @@ namespace BribeVik.Framework.Authorization.Jwt
             {
                 throw new EAuthException("登录已过期，请重新登录");
             }
-            catch (SignatureVerificationException sigEx)
+            catch (Exception ex) when (ex is SignatureVerificationException || ex is FormatException || ex is ArgumentException || ex is JsonException)
             {
+                // 签名不符，或请求头里的串不是合法的 Token
                 throw new EAuthException("无效的登录凭证");
             }
         }
@@ -159,8 +160,9 @@ namespace BribeVik.Framework.Authorization.Jwt
             {
                 throw new EAuthException("登录已过期，请重新登录");
             }
-            catch (SignatureVerificationException sigEx)
+            catch (Exception ex) when (ex is SignatureVerificationException || ex is FormatException || ex is ArgumentException || ex is JsonException)
             {
+                // 签名不符，或请求头里的串不是合法的 Token
                 throw new EAuthException("无效的登录凭证");
             }
         }
