@@ -67,8 +67,8 @@ public static class Instance<T>
     /// <param name="name">Instance name.</param>
     public static T Get(string name)
     {
-        // A new Lazy is created on every call, so nothing is cached and each call resolves again.
-        return new Lazy<T>(()=>IocManager.CurrentResolver.Resolve<T>(name)).Value;
+        // Nothing is cached, so each call resolves again.
+        return IocManager.CurrentResolver.Resolve<T>(name);
     }
 
     /// <summary>
