@@ -334,7 +334,7 @@ namespace BribeVik.Framework.Client
                 Exception finalException = ex is ETransientHttpException transient ? transient.ToFinalException(retried) : ex;
                 // Reported exactly once per call, after the retries are spent, for transient and
                 // non-transient failures alike.
-                EOutboundDiagnostics.ReportInboundFailure(clientName, url, json, finalException);
+                EOutboundDiagnostics.ReportCallFailure(clientName, url, json, finalException);
                 // Non-transient failures are the same object, so a bare throw keeps the original
                 // stack.
                 if (ReferenceEquals(finalException, ex))

@@ -63,7 +63,7 @@ namespace BribeVik.Framework.Client
         }
 
         /// <summary>出站调用失败的入口：记日志 + 满足邮件开关 / 级别 / 冷却条件 时发邮件。</summary>
-        internal static void ReportInboundFailure(string clientName, string url, string requestJson, Exception exception)
+        internal static void ReportCallFailure(string clientName, string url, string requestJson, Exception exception)
         {
             var level = LevelOf(exception);
             var subject = BuildSubject("[出站调用异常]", level);
@@ -90,7 +90,7 @@ namespace BribeVik.Framework.Client
         }
 
         /// <summary>出站地址决策失败的入口：记日志 + 满足条件时发邮件。</summary>
-        internal static void ReportOutboundFailure(string proxyName, string serviceName, Exception exception)
+        internal static void ReportAddressFailure(string proxyName, string serviceName, Exception exception)
         {
             var service = string.IsNullOrWhiteSpace(serviceName) ? "(未定义)" : serviceName;
             var subject = BuildSubject("[出站地址决策失败]", LevelError);
