@@ -35,7 +35,7 @@ namespace BribeVik.Framework.Authorization.Jwt
 
         // 签发端与校验端必须用同一份密钥。默认读取配置中的 JwtKey；
         // 调用方传 key 可绕过配置；配置为空或仍是占位值时不签发也不校验
-        private const string DefaultKey = "YOUR_JWT_KEY";
+        private const string PlaceholderKey = "YOUR_JWT_KEY";
 
         /// <summary>
         /// An explicit key wins. Otherwise a missing or placeholder JwtKey throws
@@ -46,7 +46,7 @@ namespace BribeVik.Framework.Authorization.Jwt
             if (!string.IsNullOrEmpty(key))
                 return key;
             var configured = Config.EAppSetting.Authorization.JwtKey;
-            if (string.IsNullOrEmpty(configured) || configured == DefaultKey)
+            if (string.IsNullOrEmpty(configured) || configured == PlaceholderKey)
                 throw new InvalidOperationException("未配置 JwtKey，无法签发或校验登录凭证。");
             return configured;
         }
