@@ -52,7 +52,7 @@ namespace BribeVik.Framework.Client
             {
                 case (int)HttpStatusCode.RequestTimeout: // 408
                 case 425:                                 // Too Early
-                case 429:                                 // Too Many Requests
+                case (int)HttpStatusCode.TooManyRequests:       // 429
                 case (int)HttpStatusCode.BadGateway:            // 502
                 case (int)HttpStatusCode.ServiceUnavailable:    // 503
                 case (int)HttpStatusCode.GatewayTimeout:        // 504
