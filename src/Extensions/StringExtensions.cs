@@ -27,7 +27,7 @@ namespace BribeVik.Framework.Extensions
         #region 加解密
 
         /// <summary>
-        ///  1.对字符串加密
+        /// 对字符串加密
         /// </summary>
         public static string EncryptString(this string inputValue)
         {
@@ -55,7 +55,7 @@ namespace BribeVik.Framework.Extensions
         }
 
         /// <summary>
-        ///  2.对字符串解密-字符串
+        /// 对字符串解密
         /// </summary>
         public static string DecryptString(this string inputValue)
         {
@@ -76,8 +76,7 @@ namespace BribeVik.Framework.Extensions
                 cs.Write(inputByteArray, 0, inputByteArray.Length);
                 cs.FlushFinalBlock();
 
-                var Encoding = new UTF8Encoding();
-                return Encoding.GetString(ms.ToArray());
+                return Encoding.UTF8.GetString(ms.ToArray());
             }
             catch
             {
@@ -101,7 +100,7 @@ namespace BribeVik.Framework.Extensions
                 var c = str[j];
                 try
                 {
-                    var t = new ChineseChar(c).Pinyins[0].ToString();
+                    var t = new ChineseChar(c).Pinyins[0];
                     text += t.Substring(0, t.Length - 1);
                 }
                 catch
@@ -125,7 +124,7 @@ namespace BribeVik.Framework.Extensions
                 var c = str[j];
                 try
                 {
-                    var t = new ChineseChar(c).Pinyins[0].ToString();
+                    var t = new ChineseChar(c).Pinyins[0];
                     result += t.Substring(0, 1);
                 }
                 catch
@@ -147,7 +146,7 @@ namespace BribeVik.Framework.Extensions
             var c = str.ToCharArray();
             try
             {
-                return new ChineseChar(c[0]).Pinyins[0].ToString().Substring(0, 1);
+                return new ChineseChar(c[0]).Pinyins[0].Substring(0, 1);
             }
             catch
             {
