@@ -2,7 +2,6 @@ using Castle.DynamicProxy;
 using BribeVik.Framework.Authorization.Jwt;
 using BribeVik.Framework.Config;
 using BribeVik.Framework.Dependency;
-using JetBrains.Annotations;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using System;

@@ -1,6 +1,5 @@
 using Castle.Core;
 using Castle.DynamicProxy;
-using JetBrains.Annotations;
 using Microsoft.Extensions.Primitives;
 
 namespace BribeVik.Framework.Authorization

@@ -3,7 +3,6 @@ using Castle.Core;
 using BribeVik.Framework.Authorization.Jwt;
 using BribeVik.Framework.Config;
 using BribeVik.Framework.Dependency;
-using JetBrains.Annotations;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using System.Net;
