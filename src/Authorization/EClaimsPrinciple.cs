@@ -303,7 +303,7 @@ namespace BribeVik.Framework.Authorization
                 catch (System.Net.Sockets.SocketException)
                 {
                 }
-            };
+            }
             return hostName;
         }
 
@@ -327,9 +327,7 @@ namespace BribeVik.Framework.Authorization
             }
 
             // Missing headers give "*" rather than an empty string. Example: "1920*1080".
-            string sr = strScreenWidth + "*" + strScreenHeight;
-
-            return sr;
+            return strScreenWidth + "*" + strScreenHeight;
         }
     }
 }
